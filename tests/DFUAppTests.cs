@@ -1,0 +1,142 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using DFUApp;
+using epadvisionDFU;
+using Xunit;
+
+namespace Tests
+{
+    public class DFUAppTests : IDisposable
+    {
+        /// <summary>
+        /// A watcher left running would still see the next test's bus changes.
+        /// </summary>
+        public void Dispose()
+        {
+            FieldInfo watcher = typeof(ePadManage).GetField("w", BindingFlags.NonPublic | BindingFlags.Static);
+            IDisposable w = (IDisposable)watcher.GetValue(null);
+            if (w != null)
+                w.Dispose();
+            watcher.SetValue(null, null);
+        }
+
+        [Fact]
+        public void WithNothingPluggedInNoDeviceIsFound()
+        {
+            Bus.Plug();
+            global::DFUApp.DFUApp form = new global::DFUApp.DFUApp();
+
+            new FWUpgrade(form).Upgrade();
+
+            Assert.Equal("No devices found, utility program terminating.", form.label2.Text);
+        }
+
+        [Fact]
+        public void UpgradesAPadInNormalMode()
+        {
+            Bus.Plug(Bus.Other, Bus.Normal);
+            global::DFUApp.DFUApp form = new global::DFUApp.DFUApp();
+
+            new FWUpgrade(form).Upgrade();
+
+            Assert.Equal("Device firmware upgrade completed successfully!", form.label2.Text);
+            Assert.Equal(new[] { Bus.Other, Bus.Normal }, Bus.Devices());
+        }
+
+        [Fact]
+        public void UpgradesAPadAlreadyInItsBootloader()
+        {
+            Bus.Plug(Bus.Boot);
+            global::DFUApp.DFUApp form = new global::DFUApp.DFUApp();
+
+            new FWUpgrade(form).Upgrade();
+
+            Assert.Equal("Device firmware upgrade completed successfully!", form.label2.Text);
+            Assert.Equal(new[] { Bus.Normal }, Bus.Devices());
+        }
+
+        [Fact]
+        public void ProgramsInProcess()
+        {
+            Bus.Plug(Bus.Boot);
+            global::DFUApp.DFUApp form = new global::DFUApp.DFUApp();
+
+            Assert.True(new FWUpgrade(form).doDFU());
+            Assert.Equal("Verifying the Flash...passed.", form.label2.Text);
+            Assert.Equal(new[] { Bus.Normal }, Bus.Devices());
+        }
+
+        [Fact]
+        public void AnAddedBootloaderSignalsAndAnotherDeviceDoesNot()
+        {
+            Bus.Plug();
+            ePadManage manage = new ePadManage(0x2FD0, 0x03EB);
+            manage.AddInsetUSBHandler();
+
+            Bus.Plug(Bus.Other);
+            Assert.False(ePadManage.atmelEvent.WaitOne(TimeSpan.FromSeconds(4)));
+            Bus.Plug(Bus.Other, Bus.Boot);
+            Assert.True(ePadManage.atmelEvent.WaitOne(TimeSpan.FromSeconds(8)));
+        }
+
+        [Fact]
+        public void QueryUSBHubFindsOnlyThePadInItsBootloader()
+        {
+            ePadManage manage = new ePadManage(0x2FD0, 0x03EB);
+
+            Bus.Plug(Bus.Other, Bus.Boot);
+            Assert.True(manage.QueryUSBHub());
+            Bus.Plug(Bus.Other, Bus.Normal);
+            Assert.False(manage.QueryUSBHub());
+        }
+
+        [Fact]
+        public void ScanAtmelDeviceLooksForTheOtherBootloaderId()
+        {
+            ePadManage manage = new ePadManage(0x2FD0, 0x03EB);
+
+            Bus.Plug(Bus.Other, @"USB\VID_03EB&PID_2FF8\0123456789ABCDEF");
+            Assert.True(manage.ScanAtmelDevice());
+            Bus.Plug(Bus.Other, Bus.Boot);
+            Assert.False(manage.ScanAtmelDevice());
+        }
+
+        [Fact]
+        public void TheCertificateIsAddedFromTheWorkingFolder()
+        {
+            ePadManage manage = new ePadManage(0x2FD0, 0x03EB);
+            string saved = Environment.CurrentDirectory;
+            try
+            {
+                Environment.CurrentDirectory = Application.StartupPath;
+                Assert.True(manage.AddCertToTrsutPublisher());
+                Environment.CurrentDirectory = Path.GetTempPath();
+                Assert.False(manage.AddCertToTrsutPublisher());
+            }
+            finally
+            {
+                Environment.CurrentDirectory = saved;
+            }
+        }
+
+        [Fact]
+        public void TheDriverInstallsFromTheInfBesideTheProgram()
+        {
+            string inf = Path.Combine(Application.StartupPath, "atmel_usb_dfu.inf");
+            File.Move(inf, inf + ".saved");
+            try
+            {
+                Assert.False(ePadManage.AtmelDFUDriverinst());
+                Assert.False(ePadManage.AtmelDFUDriverinstQuery());
+            }
+            finally
+            {
+                File.Move(inf + ".saved", inf);
+            }
+            Assert.True(ePadManage.AtmelDFUDriverinst());
+            Assert.True(ePadManage.AtmelDFUDriverinstQuery());
+        }
+    }
+}
