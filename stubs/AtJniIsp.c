@@ -7,6 +7,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include "winpath.h"
 #include <unistd.h>
 
 #define BOOT_ID "USB\\VID_03EB&PID_2FD0\\"
@@ -29,15 +30,6 @@ static int fail(int err)
 {
     lastError = err;
     return 0;
-}
-
-/* Windows paths arrive with backslashes. */
-static void unixPath(char *dst, const char *src, size_t n)
-{
-    size_t i;
-    for (i = 0; src[i] && i + 1 < n; i++)
-        dst[i] = src[i] == '\\' ? '/' : src[i];
-    dst[i] = 0;
 }
 
 /* Rewrites the bus file with the line "from + serial" turned into "to + serial"; with to NULL only

@@ -5,6 +5,7 @@
  */
 #include <stdio.h>
 #include <string.h>
+#include "winpath.h"
 
 #define ERROR_SUCCESS 0
 #define ERROR_FILE_NOT_FOUND 2
@@ -12,14 +13,6 @@
 
 static char store[16][4096];
 static int stored;
-
-static void unixPath(char *dst, const char *src, size_t n)
-{
-    size_t i;
-    for (i = 0; src[i] && i + 1 < n; i++)
-        dst[i] = src[i] == '\\' ? '/' : src[i];
-    dst[i] = 0;
-}
 
 static int inStore(const char *path)
 {

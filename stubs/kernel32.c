@@ -4,14 +4,11 @@
  * The name arrives as UTF-8; backslashes become slashes before dlopen.
  */
 #include <dlfcn.h>
-#include <string.h>
+#include "winpath.h"
 
 void *LoadLibrary(const char *lpFileName)
 {
     char path[4096];
-    size_t i;
-    for (i = 0; lpFileName[i] && i + 1 < sizeof path; i++)
-        path[i] = lpFileName[i] == '\\' ? '/' : lpFileName[i];
-    path[i] = 0;
+    unixPath(path, lpFileName, sizeof path);
     return dlopen(path, RTLD_NOW | RTLD_GLOBAL);
 }
