@@ -14,7 +14,7 @@ namespace Tests
         [Fact]
         public void UnpacksRunsDFUAppAndCleansUp()
         {
-            Bus.Plug();
+            Bus.Plug(Bus.Other, Bus.Normal);
             string bin = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "8AF76FC1-6849-4346-BF08-1ECEEA98CF1F", "bin");
             string appPaths = @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\flip.exe";
             string run = Path.Combine(Application.StartupPath, "..", "..", "stubs", "run");
@@ -34,6 +34,7 @@ namespace Tests
 
             Assert.False(Directory.Exists(Path.GetDirectoryName(bin)));
             Assert.Null(Registry.LocalMachine.OpenSubKey(appPaths));
+            Assert.Equal(new[] { Bus.Other, Bus.Normal }, Bus.Devices());
         }
 
         [Fact]
