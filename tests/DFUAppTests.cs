@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using DFUApp;
 using epadvisionDFU;
@@ -15,11 +17,14 @@ namespace Tests
         /// </summary>
         public void Dispose()
         {
-            FieldInfo watcher = typeof(ePadManage).GetField("w", BindingFlags.NonPublic | BindingFlags.Static);
-            IDisposable w = (IDisposable)watcher.GetValue(null);
-            if (w != null)
-                w.Dispose();
-            watcher.SetValue(null, null);
+            foreach (string name in new[] { "w", "wAdd" })
+            {
+                FieldInfo watcher = typeof(ePadManage).GetField(name, BindingFlags.NonPublic | BindingFlags.Static);
+                IDisposable w = (IDisposable)watcher.GetValue(null);
+                if (w != null)
+                    w.Dispose();
+                watcher.SetValue(null, null);
+            }
         }
 
         [Fact]
@@ -43,6 +48,58 @@ namespace Tests
 
             Assert.Equal("Device firmware upgrade completed successfully!", form.label2.Text);
             Assert.Equal(new[] { Bus.Other, Bus.Normal }, Bus.Devices());
+        }
+
+        [Fact]
+        public void UpgradesFromAnotherWorkingFolder()
+        {
+            // As from a shortcut that starts elsewhere; there too the Windows system folder is a link,
+            // as stubs/run makes beside the program.
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Process.Start("ln", "-s \"" + Path.Combine(Application.StartupPath, "..", "..", "stubs", "bin") + "\" \"" + Path.Combine(folder, @"C:\Windows\SysWoW64") + "\"").WaitForExit();
+            string saved = Environment.CurrentDirectory;
+            try
+            {
+                Environment.CurrentDirectory = folder;
+                Bus.Plug(Bus.Normal);
+                global::DFUApp.DFUApp form = new global::DFUApp.DFUApp();
+
+                new FWUpgrade(form).Upgrade();
+
+                Assert.Equal("Device firmware upgrade completed successfully!", form.label2.Text);
+                Assert.Equal(new[] { Bus.Normal }, Bus.Devices());
+            }
+            finally
+            {
+                Environment.CurrentDirectory = saved;
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void AFailedHelperIsAFailedUpgrade()
+        {
+            string firmware = Path.Combine(Application.StartupPath, "ePad-visionFW.elf");
+            File.Move(firmware, firmware + ".saved");
+            try
+            {
+                File.WriteAllText(firmware, ":020000040000FA\n");
+                Bus.Plug(Bus.Normal);
+                global::DFUApp.DFUApp form = new global::DFUApp.DFUApp();
+                new FWUpgrade(form).Upgrade();
+                Assert.Equal("Device firmware upgrade failed!", form.label2.Text);
+                Assert.Equal(new[] { Bus.Boot }, Bus.Devices());
+
+                form = new global::DFUApp.DFUApp();
+                new FWUpgrade(form).Upgrade();
+                Assert.Equal("Device firmware upgrade failed!", form.label2.Text);
+            }
+            finally
+            {
+                File.Delete(firmware);
+                File.Move(firmware + ".saved", firmware);
+            }
         }
 
         [Fact]
@@ -79,6 +136,26 @@ namespace Tests
             Assert.False(ePadManage.atmelEvent.WaitOne(TimeSpan.FromSeconds(4)));
             Bus.Plug(Bus.Other, Bus.Boot);
             Assert.True(ePadManage.atmelEvent.WaitOne(TimeSpan.FromSeconds(8)));
+        }
+
+        [Fact]
+        public void TheRemovalWatcherStopsItselfAndLeavesTheAddWatcher()
+        {
+            Bus.Plug(Bus.Normal);
+            ePadManage manage = new ePadManage(0x2FD0, 0x03EB);
+            manage.monitor();
+            manage.AddInsetUSBHandler();
+            Bus.Plug(Bus.Boot);
+            Assert.True(ePadManage.atmelEvent.WaitOne(TimeSpan.FromSeconds(8)));
+            Thread.Sleep(4000);
+
+            // The pad leaves again: only the add watcher is left, and it sees the bootloader come.
+            ePadManage.atmelEvent.Reset();
+            Bus.Plug(Bus.Normal);
+            Thread.Sleep(4000);
+            Bus.Plug(Bus.Boot);
+            Assert.True(ePadManage.atmelEvent.WaitOne(TimeSpan.FromSeconds(8)));
+            Assert.False(ePadManage.Stopflag);
         }
 
         [Fact]

@@ -5,7 +5,7 @@ namespace ProgramEpadFW
 {
     /// <summary>
     /// Shows the progress of one firmware update, which starts once the window is shown; the
-    /// window closes when the update returns.
+    /// window closes when the update returns, and the program exits with 1 if it failed.
     /// </summary>
     public partial class MainForm : Form
     {
@@ -16,7 +16,8 @@ namespace ProgramEpadFW
 
         private void MainForm_Shown(object sender, EventArgs e)
         {
-            new FWUpgrade(this).doDFU();
+            if (!new FWUpgrade(this).doDFU())
+                Environment.ExitCode = 1;
             Close();
         }
     }

@@ -87,6 +87,11 @@ namespace System.Management
         {
             return m_path;
         }
+
+        /// <summary>Holds no WMI resources here.</summary>
+        public void Dispose()
+        {
+        }
     }
 
     public class ManagementObjectCollection : IEnumerable
@@ -101,6 +106,11 @@ namespace System.Management
         public IEnumerator GetEnumerator()
         {
             return m_objects.GetEnumerator();
+        }
+
+        public void Dispose()
+        {
+            m_objects.Clear();
         }
     }
 
@@ -119,6 +129,11 @@ namespace System.Management
             Match m = Regex.Match(m_query.QueryString, @"\bfrom\s+(\w+)", RegexOptions.IgnoreCase);
             bool pnp = m.Success && m.Groups[1].Value.Equals("Win32_PnPEntity", StringComparison.OrdinalIgnoreCase);
             return new ManagementObjectCollection(pnp ? Bus.Devices().Select(d => new ManagementObject(Bus.PnPPath(d))) : Enumerable.Empty<ManagementObject>());
+        }
+
+        /// <summary>Holds no WMI resources here.</summary>
+        public void Dispose()
+        {
         }
     }
 

@@ -107,7 +107,7 @@ namespace DFUApp {
     public static extern int ispWriteHexFile(uint addrLo, uint addrHi,
                [In, MarshalAs (UnmanagedType.LPStr)] string filePathName, int format);
 
-    [DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+    [DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto, SetLastError = true)]
     public static extern IntPtr LoadLibrary(String lpFileName);
 
     /// <summary>
@@ -124,7 +124,11 @@ namespace DFUApp {
 
     public FWUpgrade(DFUApp dfu) {
       m_dfu = dfu;
-      vis = new Interlink.ePad.ePadVision.ePadVision();
+      try {
+        vis = new Interlink.ePad.ePadVision.ePadVision();
+      } catch (Exception) {
+        // vis stays null, and Upgrade says that the component needs to be installed.
+      }
       // This checks the bitness of this process, not of the OS; only a 64-bit process uses the
       // external helper.
       if (IntPtr.Size == 8) {
@@ -239,9 +243,9 @@ namespace DFUApp {
           m_dfu.label2.Text = "Device firmware updating in processing.....";
           Application.DoEvents();
 
-          // The helper path is built here, before CurrentDirectory is switched below, so it points
-          // at the application folder and not SysWoW64.
-          string arg1 = "/C \"" + Environment.CurrentDirectory + "\\ProgramEpadFW.exe\"";
+          // The helper sits beside this program, whatever the working folder, which is switched to
+          // SysWoW64 below.
+          string arg1 = "/C \"" + Application.StartupPath + "\\ProgramEpadFW.exe\"";
           ProcessStartInfo startInfo = new ProcessStartInfo("Cmd.exe", arg1);
           startInfo.CreateNoWindow = true;
           // With UseShellExecute false and no working directory, the child inherits this process's
@@ -249,24 +253,27 @@ namespace DFUApp {
           startInfo.WorkingDirectory = null;
           startInfo.UseShellExecute = false; 
 
+          // The helper exits with 0 only when it programmed and verified the pad.
+          bool programmed = false;
+          String saveDir;
+          saveDir = Environment.CurrentDirectory;
           try {
             //Need to set the library directory for the external programmer to point to a 32bit directory 
-            String saveDir;
-            saveDir = Environment.CurrentDirectory;
             Environment.CurrentDirectory = @"C:\Windows\SysWoW64"; 
 
 
             Process DfuProgram = Process.Start(startInfo);
             DfuProgram.WaitForExit();
-            
-            Environment.CurrentDirectory = saveDir;
+            programmed = (DfuProgram.ExitCode == 0);
 
           } catch (Exception ex) {
             System.Windows.Forms.MessageBox.Show (ex.Message.ToString(), "ePad-visionFWUpdate", System.Windows.Forms.MessageBoxButtons.OK);
             Application.Exit();
-          }	 
+          } finally {
+            Environment.CurrentDirectory = saveDir;
+          }
 
-          m_dfu.label2.Text = "Device firmware upgrade completed successfully!";
+          m_dfu.label2.Text = programmed ? "Device firmware upgrade completed successfully!" : "Device firmware upgrade failed!";
           Application.DoEvents();
 
           Thread.Sleep (3000);
@@ -312,23 +319,23 @@ namespace DFUApp {
             m_dfu.label2.Text = "Device firmware updating in processing.....";
             Application.DoEvents ();
 
-            string arg1 = "/C \"" + Environment.CurrentDirectory + "\\ProgramEpadFW.exe\"";
+            string arg1 = "/C \"" + Application.StartupPath + "\\ProgramEpadFW.exe\"";
             ProcessStartInfo startInfo = new ProcessStartInfo ("Cmd.exe", arg1);
             startInfo.CreateNoWindow = true;
             startInfo.WorkingDirectory = null;
             startInfo.UseShellExecute = false;
 
+            bool programmed = false;
+            String saveDir;
+            saveDir = Environment.CurrentDirectory;
             try
             {
               //Need to set the library directory for the external programmer to point to a 32bit directory 
-              String saveDir;
-              saveDir = Environment.CurrentDirectory;
               Environment.CurrentDirectory = @"C:\Windows\SysWoW64";
 
               Process DfuProgram = Process.Start (startInfo);
               DfuProgram.WaitForExit ();
-
-              Environment.CurrentDirectory = saveDir;
+              programmed = (DfuProgram.ExitCode == 0);
 
             }
             catch (Exception ex)
@@ -336,8 +343,12 @@ namespace DFUApp {
               System.Windows.Forms.MessageBox.Show (ex.Message.ToString (), "ePad-visionFWUpdate", System.Windows.Forms.MessageBoxButtons.OK);
               Application.Exit ();
             }
+            finally
+            {
+              Environment.CurrentDirectory = saveDir;
+            }
 
-            m_dfu.label2.Text = "Device firmware upgrade completed successfully!";
+            m_dfu.label2.Text = programmed ? "Device firmware upgrade completed successfully!" : "Device firmware upgrade failed!";
           }
           else
           {

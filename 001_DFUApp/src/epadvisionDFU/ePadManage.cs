@@ -1,5 +1,6 @@
 using System;
 using System.Management;
+using System.Text;
 using System.IO;
 using System.Diagnostics;
 using System.Threading ;
@@ -18,10 +19,10 @@ namespace epadvisionDFU
         private const int WM_EPAD_REMOVED = 0x04A0;
         private const int ERROR_SUCCESS = 0;
         /// <summary>
-        /// Shared by both handlers. It holds whichever watcher was created last, and USBRemoved
-        /// stops and disposes that one.
+        /// The removal watcher, which USBRemoved stops and disposes; wAdd is the addition watcher.
         /// </summary>
         private static ManagementEventWatcher w = null;
+        private static ManagementEventWatcher wAdd = null;
         private int m_pid, m_vid;
         static string targetStr;
         /// <summary>
@@ -47,7 +48,7 @@ namespace epadvisionDFU
         [DllImport(@"DIFxAPI.dll", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern int DriverPackageGetPath(
             [MarshalAs(UnmanagedType.LPTStr)] string DriverPackageInfPath,
-            [MarshalAs(UnmanagedType.LPTStr)] string pDestInfPath, //can NOT be null!!! must have enough buffer size allocated.
+            [MarshalAs(UnmanagedType.LPTStr)] StringBuilder pDestInfPath, //can NOT be null!!! must have enough buffer size allocated.
             ref int pNumOfChars);
 
         [DllImport("kernel32.dll", CharSet = CharSet.Auto)]
@@ -128,18 +129,16 @@ namespace epadvisionDFU
                 return false;
             }
             int NumOfChars = 256;
-            string retDestValue = string.Empty;
-            // Gives 255 spaces, a 256-character buffer with the terminator, matching NumOfChars.
-            retDestValue = retDestValue.PadLeft (NumOfChars-1);
+            // A 256-character buffer, matching NumOfChars.
+            StringBuilder retDestValue = new StringBuilder(NumOfChars);
             var GetInstResult = DriverPackageGetPath (strInfFilePath,retDestValue ,ref NumOfChars );
             Trace.Write("GetPath 1 GetInstResult = " + GetInstResult);
 
             //If the function fails with GetLastError returning ERROR_INSUFFICIENT_BUFFER, the required size, in characters, of the pDestInfPath buffer is returned in the variable pointed to by this parameter.
             if (GetInstResult == 122)
             {
-                // PadLeft only lengthens. The string already has 255 characters, so it grows only
-                // when the required size exceeds 256.
-                retDestValue = retDestValue.PadLeft(NumOfChars-1); 
+                // Grows the buffer to the required size.
+                retDestValue.EnsureCapacity(NumOfChars);
                 Trace.Write("infFile =" + strInfFilePath);
                 Trace.Write("DriverInstalledPath = " + retDestValue );
                 GetInstResult = DriverPackageGetPath(strInfFilePath, retDestValue, ref NumOfChars);
@@ -220,20 +219,23 @@ namespace epadvisionDFU
                 query.WithinInterval = new TimeSpan(0, 0, 3);
                 query.Condition = @"TargetInstance ISA 'Win32_USBControllerdevice'";
 
-                w = new ManagementEventWatcher(theScope, query);
+                wAdd = new ManagementEventWatcher(theScope, query);
 
                 // register a callback function for when the event fires
-                w.EventArrived += new EventArrivedEventHandler(USBAdded);
+                wAdd.EventArrived += new EventArrivedEventHandler(USBAdded);
 
                 // begin listening for events
-                w.Start();
+                wAdd.Start();
             }
             // if there is a problem, close down the watcher
             catch (Exception ex)
             {
                 System.Diagnostics.Trace.WriteLine(ex.Message);
-                if (w != null)
-                    w.Stop();
+                if (wAdd != null)
+                {
+                    wAdd.Stop();
+                    wAdd.Dispose();
+                }
             }
         }
 
@@ -390,6 +392,7 @@ namespace epadvisionDFU
             foreach (ManagementObject MO in MOC)
             {
                 string refMO = MO.ToString();
+                MO.Dispose();
 
                 // ManagementObject.ToString returns the object's WMI path, which carries the
                 // DeviceID key. Contains is case-sensitive.
@@ -401,6 +404,8 @@ namespace epadvisionDFU
                 }
 
             }
+            MOC.Dispose();
+            MOS.Dispose();
 
             return returnvalue;
 
@@ -419,6 +424,8 @@ namespace epadvisionDFU
             p.Start();
             // Blocks until the child process closes its output.
             string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            p.Dispose();
             bool ret = false;
             if (output.Contains (@"USB\VID_03EB&PID_2FF8"))
                 ret = true;
@@ -439,6 +446,8 @@ namespace epadvisionDFU
             p.StartInfo = info;
             p.Start();
             string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            p.Dispose();
             bool ret = false ;
             // Success is read only from the output text; the exit code is not checked.
             if (output.Contains("successfully"))
