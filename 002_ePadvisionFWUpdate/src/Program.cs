@@ -5,6 +5,7 @@ using System.Diagnostics;
 using Microsoft.Win32;
 using System.Text;
 using System.Threading;
+using System.Linq;
 
 namespace ePad_visionFWUpdate
 {
@@ -104,8 +105,10 @@ namespace ePad_visionFWUpdate
                 writeResourceToFile(Properties.Resources.protocol, protoPath + @"\protocol.dtd");
 
                 //is the Java runtime installed? because we need it to run flip.exe                
-                RegistryKey rk64 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\JavaSoft\Java Runtime Environment");
-                RegistryKey rk = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Wow6432Node\JavaSoft\Java Runtime Environment");
+                //a 32-bit process sees the 32-bit runtime's key without Wow6432Node, which 32-bit Windows lacks
+                string jreKey = bitness64 ? @"SOFTWARE\Wow6432Node\JavaSoft\Java Runtime Environment" : @"SOFTWARE\JavaSoft\Java Runtime Environment";
+                RegistryKey rk64 = Registry.LocalMachine.OpenSubKey(jreKey);
+                RegistryKey rk = Registry.CurrentUser.OpenSubKey(jreKey);
                 if (rk64 == null && rk == null) {
                     ProcessStartInfo jreInst = new ProcessStartInfo("jre_6u11_windows_i586_p_s.exe", "/s /v\"/qn ADDLOCAL=jrecore\"");
                     jreInst.CreateNoWindow = true;
@@ -114,6 +117,8 @@ namespace ePad_visionFWUpdate
                     p.WaitForExit();
                     bInstJRE = true;
                 }
+                if (rk64 != null) rk64.Close();
+                if (rk != null) rk.Close();
 
                 //is the key to auto launch flip.exe already set?
                 String subKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\flip.exe";
@@ -128,12 +133,13 @@ namespace ePad_visionFWUpdate
                         runQuickTime = true;
                     }
                 }                
+                if (key != null) key.Close();
                 
                 string args = "";
-                foreach (string s in Environment.GetCommandLineArgs()) {
+                foreach (string s in Environment.GetCommandLineArgs().Skip(1)) {
                     args = args + " " + s;
                 }
-                args.Trim();
+                args = args.Trim();
 
 
                 ProcessStartInfo dfuApp = new ProcessStartInfo("DFUApp.exe", args);
@@ -143,18 +149,19 @@ namespace ePad_visionFWUpdate
                 dfuApp.UseShellExecute = false;
 
                 msg.Close();
+                string currentDirectory = Environment.CurrentDirectory;
                 try {
-                    string currentDirectory = Environment.CurrentDirectory;
                     Environment.CurrentDirectory = dfuApp.WorkingDirectory;
 
                     Process dfu = Process.Start(dfuApp);
 
                     dfu.WaitForExit();
-                    Environment.CurrentDirectory = currentDirectory;
                     
                 } catch (Exception e) {
                     MessageBox.Show(e.Message.ToString(), "ePad-visionFWUpdate", MessageBoxButtons.OK);
                     Application.Exit();
+                } finally {
+                    Environment.CurrentDirectory = currentDirectory;
                 }
 
                 if (runQuickTime) {
@@ -174,6 +181,8 @@ namespace ePad_visionFWUpdate
 
                 Environment.SetEnvironmentVariable("PATH", sPath);                         
             }
+            //keeps the single-instance mutex alive until the end
+            GC.KeepAlive(mutex);
 
         }
 
@@ -192,10 +201,12 @@ namespace ePad_visionFWUpdate
 
             try
             {
-                FileStream wrFile = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite);
-                BinaryWriter writer = new BinaryWriter(wrFile);
-                writer.Write(buff);
-                writer.Close();
+                using (FileStream wrFile = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite))
+                {
+                    BinaryWriter writer = new BinaryWriter(wrFile);
+                    writer.Write(buff);
+                    writer.Close();
+                }
                 result = true;
             }
 
