@@ -130,7 +130,7 @@ namespace Tests
         {
             Bus.Plug();
             ePadManage manage = new ePadManage(0x2FD0, 0x03EB);
-            manage.AddInsetUSBHandler();
+            manage.AddInsertUSBHandler();
 
             Bus.Plug(Bus.Other);
             Assert.False(ePadManage.atmelEvent.WaitOne(TimeSpan.FromSeconds(4)));
@@ -144,7 +144,7 @@ namespace Tests
             Bus.Plug(Bus.Normal);
             ePadManage manage = new ePadManage(0x2FD0, 0x03EB);
             manage.monitor();
-            manage.AddInsetUSBHandler();
+            manage.AddInsertUSBHandler();
             Bus.Plug(Bus.Boot);
             Assert.True(ePadManage.atmelEvent.WaitOne(TimeSpan.FromSeconds(8)));
             Thread.Sleep(4000);
@@ -188,9 +188,9 @@ namespace Tests
             try
             {
                 Environment.CurrentDirectory = Application.StartupPath;
-                Assert.True(manage.AddCertToTrsutPublisher());
+                Assert.True(manage.AddCertToTrustedPublisher());
                 Environment.CurrentDirectory = Path.GetTempPath();
-                Assert.False(manage.AddCertToTrsutPublisher());
+                Assert.False(manage.AddCertToTrustedPublisher());
             }
             finally
             {

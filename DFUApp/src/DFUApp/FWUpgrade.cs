@@ -255,8 +255,7 @@ namespace DFUApp {
 
           // The helper exits with 0 only when it programmed and verified the pad.
           bool programmed = false;
-          String saveDir;
-          saveDir = Environment.CurrentDirectory;
+          String saveDir = Environment.CurrentDirectory;
           try {
             //Need to set the library directory for the external programmer to point to a 32bit directory 
             Environment.CurrentDirectory = @"C:\Windows\SysWoW64"; 
@@ -267,7 +266,7 @@ namespace DFUApp {
             programmed = (DfuProgram.ExitCode == 0);
 
           } catch (Exception ex) {
-            System.Windows.Forms.MessageBox.Show (ex.Message.ToString(), "ePad-visionFWUpdate", System.Windows.Forms.MessageBoxButtons.OK);
+            System.Windows.Forms.MessageBox.Show (ex.Message, "ePad-visionFWUpdate", System.Windows.Forms.MessageBoxButtons.OK);
             Application.Exit();
           } finally {
             Environment.CurrentDirectory = saveDir;
@@ -326,8 +325,7 @@ namespace DFUApp {
             startInfo.UseShellExecute = false;
 
             bool programmed = false;
-            String saveDir;
-            saveDir = Environment.CurrentDirectory;
+            String saveDir = Environment.CurrentDirectory;
             try
             {
               //Need to set the library directory for the external programmer to point to a 32bit directory 
@@ -340,7 +338,7 @@ namespace DFUApp {
             }
             catch (Exception ex)
             {
-              System.Windows.Forms.MessageBox.Show (ex.Message.ToString (), "ePad-visionFWUpdate", System.Windows.Forms.MessageBoxButtons.OK);
+              System.Windows.Forms.MessageBox.Show (ex.Message, "ePad-visionFWUpdate", System.Windows.Forms.MessageBoxButtons.OK);
               Application.Exit ();
             }
             finally
@@ -609,20 +607,20 @@ namespace DFUApp {
       Application.DoEvents();
       Thread.Sleep(10);
 
-      int nAverify;
+      int nVerify;
       int nTaskPercentVerify;
       while (!ThrdStop) {
-         nAverify = ispGetTaskCompletionPercent();
-         if ((nAverify >= 0) && (nAverify <= 100)) {
-            m_dfu.progressBar1.Value = nAverify;
+         nVerify = ispGetTaskCompletionPercent();
+         if ((nVerify >= 0) && (nVerify <= 100)) {
+            m_dfu.progressBar1.Value = nVerify;
             nTaskPercentVerify = (int)(((float)(m_dfu.progressBar1.Value - m_dfu.progressBar1.Minimum) / 
                        (float)(m_dfu.progressBar1.Maximum - m_dfu.progressBar1.Minimum)) * 100);
-            using (Graphics h = m_dfu.progressBar1.CreateGraphics()) {
-               h.DrawString(nTaskPercentVerify.ToString() + "%", SystemFonts.DefaultFont,
+            using (Graphics gr = m_dfu.progressBar1.CreateGraphics()) {
+               gr.DrawString(nTaskPercentVerify.ToString() + "%", SystemFonts.DefaultFont,
                              Brushes.Black, new PointF(
-                             m_dfu.progressBar1.Width / 2 - (h.MeasureString(nTaskPercentVerify.ToString() + "%",
+                             m_dfu.progressBar1.Width / 2 - (gr.MeasureString(nTaskPercentVerify.ToString() + "%",
                               SystemFonts.DefaultFont).Width / 2.0F),
-                             m_dfu.progressBar1.Height / 2 - (h.MeasureString(nTaskPercentVerify.ToString() + "%",
+                             m_dfu.progressBar1.Height / 2 - (gr.MeasureString(nTaskPercentVerify.ToString() + "%",
                              SystemFonts.DefaultFont).Height / 2.0F)));
             }
          }

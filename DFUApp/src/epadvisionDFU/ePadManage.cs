@@ -91,7 +91,7 @@ namespace epadvisionDFU
             }
 
             // The sum passed is 0x14.
-            int Flags = (int)0x00000010 + 0x00000004; //DRIVER_PACKAGE_FORCE (0x00000001);  PNP_INSTALL (0x00000002);  INSTALL_IN_USE (0x00000010);
+            int Flags = 0x00000010 + 0x00000004; //DRIVER_PACKAGE_FORCE (0x00000001);  PNP_INSTALL (0x00000002);  INSTALL_IN_USE (0x00000010);
             bool bNeedReboot = false;
             Trace.Write("AtmelDFUDriverinst infFile = " + strInfFilePath);
             var result = DriverPackageInstall(strInfFilePath, Flags, IntPtr.Zero, ref bNeedReboot);
@@ -204,7 +204,7 @@ namespace epadvisionDFU
         /// <summary>
         /// Starts situation that will monitor when ePadx500 have been added.
         /// </summary>
-        public void AddInsetUSBHandler()
+        public void AddInsertUSBHandler()
         {
             // set the scope of this overall contract to the CIMV2 root. you can 
             // change this to point listening to a remote computer.
@@ -247,18 +247,17 @@ namespace epadvisionDFU
 
             try
             {
-                ManagementBaseObject mb2 = e.NewEvent;
-                PropertyData pd = mb2.Properties["TargetInstance"];
+                PropertyData pd = e.NewEvent.Properties["TargetInstance"];
 
                 // the Value property will contain the WMI object of the pluged in device
                 if (pd != null)
                 {
-                    ManagementBaseObject deviceWmI = pd.Value as ManagementBaseObject;
+                    ManagementBaseObject deviceWmi = pd.Value as ManagementBaseObject;
 
-                    if (deviceWmI != null)
+                    if (deviceWmi != null)
                     {
                         // A null Dependent makes ToString throw. The catch below then returns 0.
-                        Object o = deviceWmI.Properties["Dependent"].Value;
+                        Object o = deviceWmi.Properties["Dependent"].Value;
                         
                         // if this object is a USB device then get the various details.
                         // USB WMI device don't always have a family or manufacturer.
@@ -342,23 +341,23 @@ namespace epadvisionDFU
                     // searched for targetStr.
                     System.Threading.Thread.Sleep(1000);
                     System.Diagnostics.Trace.WriteLine ("calling QueryUSBHub ");
-                    bool ret2 = QueryUSBHub();
-                    if(ret2)
+                    bool driverFound = QueryUSBHub();
+                    if(driverFound)
                     {
-                        ret2 = AtmelDFUDriverinstQuery();
-                        System.Diagnostics.Trace.WriteLine("Atmel DriverInstQuery return  " + ret2);
+                        driverFound = AtmelDFUDriverinstQuery();
+                        System.Diagnostics.Trace.WriteLine("Atmel DriverInstQuery return  " + driverFound);
                     }
 
                     // Reached when the device was not found or the driver query failed. The
                     // certificate result does not gate the install; the event is set only if the
                     // install succeeds.
-                    if (!ret2)
+                    if (!driverFound)
                     {
                         System.Diagnostics.Trace.WriteLine("calling Add Cert to TrustedPublisher");
-                        ret2 = AddCertToTrsutPublisher();
-                        bool ret3 = AtmelDFUDriverinst();
-                        System.Diagnostics.Trace.WriteLine("install DFUDriver return " + ret3);
-                        if (ret3)
+                        AddCertToTrustedPublisher();
+                        bool installed = AtmelDFUDriverinst();
+                        System.Diagnostics.Trace.WriteLine("install DFUDriver return " + installed);
+                        if (installed)
                         {
                             atmelEvent.Set();
                         }
@@ -384,8 +383,7 @@ namespace epadvisionDFU
         {
             bool returnvalue = false;
             ManagementScope scope = new ManagementScope(@"root\CIMV2");
-            string S = "select * from Win32_PnPEntity";
-            ObjectQuery objQuery = new ObjectQuery(S);
+            ObjectQuery objQuery = new ObjectQuery("select * from Win32_PnPEntity");
             ManagementObjectSearcher MOS = new ManagementObjectSearcher(scope, objQuery);
             ManagementObjectCollection MOC = MOS.Get();
             Trace.WriteLine("looking for targetStr=" + targetStr);
@@ -433,7 +431,7 @@ namespace epadvisionDFU
 
         }
 
-        public bool AddCertToTrsutPublisher()
+        public bool AddCertToTrustedPublisher()
         {
             // The .cer path is relative, so it resolves against the current working directory, not
             // Application.StartupPath.
