@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.IO;
 using System.Diagnostics;
 using Microsoft.Win32;
-using System.Text;
 using System.Threading;
 using System.Linq;
 
@@ -22,7 +21,7 @@ namespace ePad_visionFWUpdate
             bool result;
             System.Threading.Mutex mutex = new System.Threading.Mutex(false, @"F08B6907-D128-4a56-A405-F4BB50154E7E", out result);
                 
-            bool runQuickTime = false;        
+            bool flipKeyAdded = false;        
             if (result) {
 
                 Application.EnableVisualStyles();
@@ -107,9 +106,9 @@ namespace ePad_visionFWUpdate
                 //is the Java runtime installed? because we need it to run flip.exe                
                 //a 32-bit process sees the 32-bit runtime's key without Wow6432Node, which 32-bit Windows lacks
                 string jreKey = bitness64 ? @"SOFTWARE\Wow6432Node\JavaSoft\Java Runtime Environment" : @"SOFTWARE\JavaSoft\Java Runtime Environment";
-                RegistryKey rk64 = Registry.LocalMachine.OpenSubKey(jreKey);
-                RegistryKey rk = Registry.CurrentUser.OpenSubKey(jreKey);
-                if (rk64 == null && rk == null) {
+                RegistryKey rkMachine = Registry.LocalMachine.OpenSubKey(jreKey);
+                RegistryKey rkUser = Registry.CurrentUser.OpenSubKey(jreKey);
+                if (rkMachine == null && rkUser == null) {
                     ProcessStartInfo jreInst = new ProcessStartInfo("jre_6u11_windows_i586_p_s.exe", "/s /v\"/qn ADDLOCAL=jrecore\"");
                     jreInst.CreateNoWindow = true;
                     jreInst.WorkingDirectory = binPath;
@@ -117,8 +116,8 @@ namespace ePad_visionFWUpdate
                     p.WaitForExit();
                     bInstJRE = true;
                 }
-                if (rk64 != null) rk64.Close();
-                if (rk != null) rk.Close();
+                if (rkMachine != null) rkMachine.Close();
+                if (rkUser != null) rkUser.Close();
 
                 //is the key to auto launch flip.exe already set?
                 String subKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\flip.exe";
@@ -130,7 +129,7 @@ namespace ePad_visionFWUpdate
                         key.Close();
                         key = Registry.LocalMachine.OpenSubKey(subKey, true);
                         key.SetValue("Path", wrkDir);
-                        runQuickTime = true;
+                        flipKeyAdded = true;
                     }
                 }                
                 if (key != null) key.Close();
@@ -158,13 +157,13 @@ namespace ePad_visionFWUpdate
                     dfu.WaitForExit();
                     
                 } catch (Exception e) {
-                    MessageBox.Show(e.Message.ToString(), "ePad-visionFWUpdate", MessageBoxButtons.OK);
+                    MessageBox.Show(e.Message, "ePad-visionFWUpdate", MessageBoxButtons.OK);
                     Application.Exit();
                 } finally {
                     Environment.CurrentDirectory = currentDirectory;
                 }
 
-                if (runQuickTime) {
+                if (flipKeyAdded) {
                     Registry.LocalMachine.DeleteSubKey(subKey);                    
                 }
 
@@ -189,10 +188,7 @@ namespace ePad_visionFWUpdate
         
         static string GetWorkingFolder()
         {
-            ASCIIEncoding ascii = new ASCIIEncoding();
-            string appPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            
-            return appPath;
+            return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         }
 
         public static bool writeResourceToFile(byte[] buff, string fileName)
