@@ -121,9 +121,9 @@ namespace ProgramEpadFW
         UInt32 prgmAddrLo = 0;
         UInt32 prgmAddrHi = 0;
 
-        public FWUpgrade(MainForm fmuform)
+        public FWUpgrade(MainForm mainform)
         {
-            m_mainform = fmuform;
+            m_mainform = mainform;
         }
 
         /// <summary>
@@ -261,11 +261,11 @@ namespace ProgramEpadFW
             m_mainform.progressBar1.Visible = true;
             // ispProgramDevice blocks, so it runs on a worker while this thread polls progress
             // every 200 ms.
-            Thread thrd = new Thread(doProgramming);
+            Thread threadProg = new Thread(doProgramming);
             // Must be cleared before Start, or a flag left set by an earlier worker would end the
             // loop at once.
             ThrdStop = false;
-            thrd.Start();
+            threadProg.Start();
             m_mainform.label1.Text = "Programming the flash...";
             System.Windows.Forms.Application.DoEvents();
             Thread.Sleep(10);
@@ -295,13 +295,13 @@ namespace ProgramEpadFW
                 System.Windows.Forms.Application.DoEvents();
                 // The worker has already stored gResult and set the flag, so this only waits for
                 // it to exit.
-                thrd.Join();
+                threadProg.Join();
             }
             else
             {
                 m_mainform.label1.Text = "Programming the flash...failed.";
                 System.Windows.Forms.Application.DoEvents();
-                thrd.Abort();
+                threadProg.Abort();
                 ispExit();
                 System.Threading.Thread.Sleep(3000);
                 return false;
@@ -312,9 +312,9 @@ namespace ProgramEpadFW
             // the reading.
             m_mainform.progressBar1.Maximum = 100;
             m_mainform.progressBar1.Value = 0;
-            Thread thrd2 = new Thread(doVerifying);
+            Thread threadVerify = new Thread(doVerifying);
             ThrdStop = false;
-            thrd2.Start();
+            threadVerify.Start();
             m_mainform.label1.Text = "Verifying the flash...";
             System.Windows.Forms.Application.DoEvents();
             Thread.Sleep(10);
@@ -340,7 +340,7 @@ namespace ProgramEpadFW
             {
                 m_mainform.label1.Text = "Verifying the Flash...passed.";
                 System.Windows.Forms.Application.DoEvents();
-                thrd2.Join();
+                threadVerify.Join();
             }
             else
             {
@@ -373,10 +373,9 @@ namespace ProgramEpadFW
 
         public void doProgress()
         {
-            int n = 0;
             while (!ThrdStop)
             {
-                n = ispGetTaskCompletionPercent();
+                ispGetTaskCompletionPercent();
                 Thread.Sleep(200);
             }
         }
